@@ -13,6 +13,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using BepInEx;
+using BoplFixedMath;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
