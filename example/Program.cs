@@ -80,6 +80,7 @@ SceneManager.LoadScene("CharacterSelect");
 RunFrames(1);
 Console.WriteLine("[example] hasMods=" + CharacterSelectHandler_online.hasMods);
 mgr.HostGame();
+RunFrames(1); // the level's first frame: the players spawn, and the host steps to sequence number 1
 
 // A member who is not the owner sends a 96-byte extra-player message (first byte 0xB6) of its own,
 // with no players in it; taken, it would empty the extra players that the next level reads.
@@ -93,13 +94,13 @@ new SteamConnection { id = SteamClient.SteamId, connection = toHost[0] }.SendPin
 mgr.connectedPlayers[0].SendPing();
 Console.WriteLine("[example] ack received on the connection to peer 2: seq=" + mgr.connectedPlayers[0].lastAckSeq);
 
-// Frames with inputs from every peer: players 2 to 5 move right, player 6 left.
+// Frames with inputs from every peer, numbered as the host's next step: players 2 to 5 move right, player 6 left.
 var players = PlayerHandler.Get().PlayerList();
 var start = players.ToDictionary(p => p.Id, p => (float)p.Position.x);
 RunFrames(120, f =>
 {
     for (int i = 0; i < peers.Length; i++)
-        toHost[i].SendMessage(NetworkTools.Write(new InputPacket { playerId = (byte)(i + 2), seqNumber = (uint)f, moveX = (sbyte)(i == 4 ? -1 : 1) }));
+        toHost[i].SendMessage(NetworkTools.Write(new InputPacket { playerId = (byte)(i + 2), seqNumber = (uint)f + 1, moveX = (sbyte)(i == 4 ? -1 : 1) }));
 });
 foreach (var p in players)
     Console.WriteLine("[example] player " + p.Id + " (steam " + p.steamId + ", local=" + p.IsLocalPlayer + "): x " + start[p.Id].ToString("F2") + " -> " + ((float)p.Position.x).ToString("F2"));
