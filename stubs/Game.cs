@@ -457,7 +457,7 @@ public class CharacterSelectHandler_online : MonoBehaviour
         var players = new List<Player>();
         ulong[] ids = { sp.p1_id, sp.p2_id, sp.p3_id, sp.p4_id };
         for (int i = 0; i < 4 && i < sp.nrOfPlayers; i++)
-            players.Add(new Player(i + 1, i) { steamId = ids[i], Color = pcs.playerColors[i].playerMaterial, IsLocalPlayer = ids[i] == SteamClient.SteamId });
+            players.Add(new Player(i + 1, i) { steamId = ids[i], Color = pcs?.playerColors?[i].playerMaterial, IsLocalPlayer = ids[i] == SteamClient.SteamId });
         PlayerHandler.Get().SetPlayerList(players);
         SteamManager.instance.StartHostedGame();
         SceneManager.LoadScene("Level1");
