@@ -94,7 +94,9 @@ namespace BoplSixPlayers
                 if (!WinnerTriangleCanvas.HasBeenSpawned)
                     SceneManager.LoadScene("winnerTriangle", LoadSceneMode.Additive);
                 Plugin.Log.LogInfo($"mecz testowy: wystartowano z {players.Count} graczami, gracz 1 na klawiaturze={(firstPlayerOnKeyboard ? "tak" : "nie")}");
-                // Resetting here also cancels any check still running from an earlier match.
+                // Resetting here also cancels any check still running from an earlier match and
+                // releases the key it holds.
+                if (_phase > 0) ReleaseKeys();
                 _phase = -1; // sonda sterowania startuje dopiero przez RunInputCheck
                 _timer = 0f;
             }
