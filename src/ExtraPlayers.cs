@@ -200,7 +200,7 @@ namespace BoplSixPlayers
 
             // Sequence numbers wrap into 256 slots: 300 lands in slot 44 and is overwritten when
             // 556 arrives.
-            int slot = (int)(p.seqNumber % 256);
+            int slot = (int)(p.seqNumber % Slots);
             r.seq[slot] = p.seqNumber;
             r.packet[slot] = p;
             r.used[slot] = true;
@@ -220,7 +220,7 @@ namespace BoplSixPlayers
                 return false;
             }
 
-            int slot = (int)(seqNumber % 256);
+            int slot = (int)(seqNumber % Slots);
             // The stored sequence number must match exactly, so an older packet left in the slot
             // (44 when 300 is asked for) is not returned.
             if (!r.used[slot] || r.seq[slot] != seqNumber)

@@ -65,9 +65,9 @@ namespace BoplSixPlayers
                 }
 
                 // Capped at 4 extra slots, which ForceStartGame_Prefix numbers as players 5 to 8.
-                if (extraCount > 4)
+                if (extraCount > ExtraPlayers.MaxExtra)
                 {
-                    extraCount = 4;
+                    extraCount = ExtraPlayers.MaxExtra;
                 }
 
                 ExtraPlayerInit[] inits = new ExtraPlayerInit[extraCount];
@@ -167,7 +167,7 @@ namespace BoplSixPlayers
 
             // Only 6-byte and 96-byte messages are intercepted. Every other size goes to the
             // original handler untouched.
-            if (size != 6 && size != 96)
+            if (size != 6 && size != ExtraPlayers.PacketSize)
             {
                 return true;
             }
@@ -193,11 +193,11 @@ namespace BoplSixPlayers
                 // this copy, not from the native pointer.
                 Marshal.Copy(data, RecvBuffer, 0, size);
 
-                if (size == 96)
+                if (size == ExtraPlayers.PacketSize)
                 {
-                    // A 96-byte message whose first byte is not 182 is dropped without reaching
-                    // the original handler.
-                    if (RecvBuffer[0] != 182)
+                    // A 96-byte message whose first byte is not ExtraPlayers.Magic is dropped
+                    // without reaching the original handler.
+                    if (RecvBuffer[0] != ExtraPlayers.Magic)
                     {
                         return false;
                     }
@@ -216,16 +216,16 @@ namespace BoplSixPlayers
                 // ack, and anything else is game input.
                 byte type = RecvBuffer[0];
 
-                if (type == 200)
+                if (type == ExtraPlayers.LobbyPingId)
                 {
-                    // 200 is the same value SendPing_Transpiler writes in place of 5. The ack's
+                    // LobbyPingId is the value SendPing_Transpiler writes in place of 5. The ack's
                     // sequence number is passed to ReplyToLobbyPing.
                     Ack lobbyAck = NetworkTools.ReadAck(RecvBuffer, ref ScratchUint);
                     ReplyToLobbyPing(identity, lobbyAck.seqNumber);
                     return false;
                 }
 
-                if (type == 201)
+                if (type == ExtraPlayers.LobbyAckId)
                 {
                     // The ack is delivered to the first connection whose Steam id equals the
                     // sender's, stamped with the time since level load. If no connection matches,
@@ -288,12 +288,12 @@ namespace BoplSixPlayers
                 // The long form Ldc_I4 is used because 200 does not fit the signed byte operand of
                 // ldc.i4.s, and ldc.i4.5 takes no operand at all.
                 code[i].opcode = OpCodes.Ldc_I4;
-                code[i].operand = 200;
+                code[i].operand = (int)ExtraPlayers.LobbyPingId;
                 patched = patched + 1;
             }
 
             // A count of zero in the log means nothing matched and SendPing runs unchanged.
-            Plugin.Log.LogInfo("SendPing: przenumerowano ping lobby na " + 200 + " (" + patched + "x)");
+            Plugin.Log.LogInfo("SendPing: przenumerowano ping lobby na " + ExtraPlayers.LobbyPingId + " (" + patched + "x)");
             return code;
         }
 
