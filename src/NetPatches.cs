@@ -230,13 +230,13 @@ namespace BoplSixPlayers
                     // The ack is delivered to the first connection whose Steam id equals the
                     // sender's, stamped with the time since level load. If no connection matches,
                     // it is dropped.
-                    Ack misAck = NetworkTools.ReadAck(RecvBuffer, ref ScratchUint);
-                    List<SteamConnection> mis = SteamManager.instance.connectedPlayers;
-                    for (int i = 0; i < mis.Count; i++)
+                    Ack ack = NetworkTools.ReadAck(RecvBuffer, ref ScratchUint);
+                    List<SteamConnection> connected = SteamManager.instance.connectedPlayers;
+                    for (int i = 0; i < connected.Count; i++)
                     {
-                        if (mis[i].id.Value == (ulong)identity.SteamId)
+                        if (connected[i].id.Value == identity.SteamId.Value)
                         {
-                            mis[i].ReceiveAck(misAck, Time.timeSinceLevelLoad);
+                            connected[i].ReceiveAck(ack, Time.timeSinceLevelLoad);
                             break;
                         }
                     }
@@ -289,7 +289,7 @@ namespace BoplSixPlayers
                 // ldc.i4.s, and ldc.i4.5 takes no operand at all.
                 code[i].opcode = OpCodes.Ldc_I4;
                 code[i].operand = (int)ExtraPlayers.LobbyPingId;
-                patched = patched + 1;
+                patched++;
             }
 
             // A count of zero in the log means nothing matched and SendPing runs unchanged.
@@ -368,7 +368,7 @@ namespace BoplSixPlayers
 
                 for (int p = 0; p < players.Count; p++)
                 {
-                    players[p].steamId = (SteamId)ExtraPlayers.SteamIdOf(players[p].Id, sp);
+                    players[p].steamId = ExtraPlayers.SteamIdOf(players[p].Id, sp);
                 }
 
                 Player self = null;
@@ -386,7 +386,7 @@ namespace BoplSixPlayers
                     ulong mySteam = SteamClient.SteamId.Value;
                     for (int s = 0; s < players.Count; s++)
                     {
-                        if ((ulong)players[s].steamId == mySteam)
+                        if (players[s].steamId.Value == mySteam)
                         {
                             self = players[s];
                             break;
@@ -474,7 +474,7 @@ namespace BoplSixPlayers
             }
 
             list.Add(MakePlayer(id, color, team, a1, a2, a3, sp.nrOfAbilites, pcs));
-            added = added + 1;
+            added++;
         }
 
         private static Player MakePlayer(int id, byte color, byte team, byte a1, byte a2, byte a3, int nrOfAbilities, PlayerColors pcs)
@@ -875,7 +875,7 @@ namespace BoplSixPlayers
                 // Rewritten to the long-form opcode so the operand can hold Plugin.Max.
                 code[i].opcode = OpCodes.Ldc_I4;
                 code[i].operand = Plugin.Max;
-                patched = patched + 1;
+                patched++;
             }
 
             // The count in the log shows how many comparisons were raised. Zero means the method
