@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.SceneManagement;
 
 namespace BoplSixPlayers
@@ -137,7 +138,7 @@ namespace BoplSixPlayers
                 case 1: // prawo (D)
                     // The D state is queued on every tick. Each KeyboardState describes the whole
                     // keyboard with only this key down, so the A state in phase 2 also releases D.
-                    PressKey(UnityEngine.InputSystem.Key.D);
+                    PressKey(Key.D);
                     if (_timer > 2f)
                     {
                         _xAfterRight = (float)p1.Position.x;
@@ -147,7 +148,7 @@ namespace BoplSixPlayers
                     }
                     break;
                 case 2: // lewo (A)
-                    PressKey(UnityEngine.InputSystem.Key.A);
+                    PressKey(Key.A);
                     if (_timer > 2f)
                     {
                         float xAfterLeft = (float)p1.Position.x;
@@ -171,13 +172,13 @@ namespace BoplSixPlayers
             }
         }
 
-        private static void PressKey(UnityEngine.InputSystem.Key key)
+        private static void PressKey(Key key)
         {
             var kb = Keyboard.current;
             if (kb == null) return;
             // The queued state event is applied on the Input System's next update, not
             // immediately.
-            UnityEngine.InputSystem.InputSystem.QueueStateEvent(kb, new UnityEngine.InputSystem.LowLevel.KeyboardState(key));
+            InputSystem.QueueStateEvent(kb, new KeyboardState(key));
         }
 
         private static void ReleaseKeys()
@@ -185,7 +186,7 @@ namespace BoplSixPlayers
             var kb = Keyboard.current;
             if (kb == null) return;
             // The default KeyboardState has no keys pressed.
-            UnityEngine.InputSystem.InputSystem.QueueStateEvent(kb, default(UnityEngine.InputSystem.LowLevel.KeyboardState));
+            InputSystem.QueueStateEvent(kb, default(KeyboardState));
         }
     }
 }
